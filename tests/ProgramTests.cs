@@ -28,7 +28,7 @@ namespace First_time_config.Tests
             for (string? line; (line = process.StandardOutput.ReadLine()) != null;)
             {
                 output.AppendLine(line);
-                if (unplugAt != null && line.StartsWith(unplugAt)) Directory.Delete(phoneFolder, true);
+                if (unplugAt != null && line.StartsWith(unplugAt)) Directory.Move(phoneFolder, phoneFolder + "-unplugged");
                 if (line == "Detecting Device...") continue;
                 try { process.StandardInput.WriteLine(); } catch (IOException) { }
             }
