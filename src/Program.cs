@@ -44,10 +44,10 @@ namespace First_time_config
             instance4.StartInfo.RedirectStandardOutput = true;
             instance4.Start();
             string output = instance4.StandardOutput.ReadToEnd();
-            // Any digit anywhere in the output counts as a detected device, including digits in
-            // the adb header or daemon start-up messages, so this can pass with no phone attached.
-            bool containsDigit = output.ToCharArray().Where(a => '0' <= a && a <= '9').Count() > 0;
-            if (containsDigit == true)
+            // adb lists each attached device as its serial and state split by a tab; its header and
+            // daemon start-up messages hold no tab.
+            bool deviceListed = output.Contains("\t");
+            if (deviceListed == true)
             {
                 Console.WriteLine("Great, I detected your device.  Now I'm going to push a small test file to your /sdcard directory.  Hit enter when you're ready..");
                 Console.ReadLine();
@@ -87,6 +87,8 @@ namespace First_time_config
              // adb push reports its transfer summary on standard error, not standard output, so
              // success is judged by the word "bytes" appearing there.
              string bo = iinstance4.StandardError.ReadToEnd();
+             iinstance4.WaitForExit();
+             iinstance4.Close();
              if (bo.Contains("bytes"))
              {
                 Console.WriteLine("Success! Alright last test.  I'm going to see if you have the adb drivers installed for recovery mode.  I'm going to reboot your device into recovery.  Hit enter when you're ready.");
@@ -103,7 +105,7 @@ namespace First_time_config
         }
         static void partthree()
         {
-            bool containsDigit;
+            bool deviceListed;
             string output;
 
             Process instance1 = new Process();
@@ -113,11 +115,13 @@ namespace First_time_config
             instance1.StartInfo.CreateNoWindow = true;
             instance1.StartInfo.RedirectStandardError = true;
             instance1.StartInfo.RedirectStandardOutput = true;
-            // The reboot process is started but never read or waited on; the user's Enter press is
-            // what marks the device as being in recovery.
+            // The user's Enter press is what marks the device as being in recovery; the reboot
+            // process is waited on and closed after it.
             instance1.Start();
             Console.WriteLine("Hit enter when your device is booted into recovery.");
             Console.ReadLine();
+            instance1.WaitForExit();
+            instance1.Close();
             // A two-second pause gives adb time to see the device again after the user confirms
             // recovery is up.
             Thread.Sleep(2 *1000);
@@ -130,10 +134,11 @@ namespace First_time_config
             instance4.StartInfo.RedirectStandardOutput = true;
             instance4.Start();
             output = instance4.StandardOutput.ReadToEnd();
-            // Uses the same any-digit test as Main, so a device in recovery is judged only by
-            // digits appearing in the adb devices output.
-            containsDigit = output.ToCharArray().Where(a => '0' <= a && a <= '9').Count() > 0;
-            if (containsDigit == true)
+            // Uses the same device-line test as Main.
+            deviceListed = output.Contains("\t");
+            instance4.WaitForExit();
+            instance4.Close();
+            if (deviceListed == true)
             {
                 Console.WriteLine("Great! Everything is setup and working, you're ready to use Desktop Rom Flasher.  I will reboot your phone back into android when you're ready...");
                 Console.ReadLine();
@@ -145,6 +150,8 @@ namespace First_time_config
                 instance2.StartInfo.RedirectStandardError = true;
                 instance2.StartInfo.RedirectStandardOutput = true;
                 instance2.Start();
+                instance2.WaitForExit();
+                instance2.Close();
                 // Creates an empty invalid.txt just before the main tool starts; only the file's
                 // presence carries meaning, since nothing is written to it.
                 TextWriter invalid = new StreamWriter("invalid.txt");
