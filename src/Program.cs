@@ -50,7 +50,7 @@ namespace First_time_config
             {
                 Console.WriteLine("Great, I detected your device.  Now I'm going to push a small test file to your /sdcard directory.  Hit enter when you're ready..");
                 Console.ReadLine();
-                parttwo();
+                PushTestFile();
             }
             else
             {
@@ -59,16 +59,16 @@ namespace First_time_config
             }
 
             // Standard output was already read to the end, so this wait returns once adb exits; it
-            // runs only after the user has finished the whole chain started from parttwo.
+            // runs only after the user has finished the whole chain started from PushTestFile.
             instance4.WaitForExit();
             instance4.Close();
         }
 
         /// <summary>
-        /// Runs only after Main's device check has passed; partthree runs only if the push
+        /// Runs only after Main's device check has passed; CheckRecoveryDrivers runs only if the push
         /// succeeds.
         /// </summary>
-        static void parttwo()
+        static void PushTestFile()
         {
             // The push goes through a one-line batch file rather than cmd.exe /C; push.bat is
             // overwritten on every run and is never deleted.
@@ -92,7 +92,7 @@ namespace First_time_config
              {
                 Console.WriteLine("Success! Alright last test.  I'm going to see if you have the adb drivers installed for recovery mode.  I'm going to reboot your device into recovery.  Hit enter when you're ready.");
                 Console.ReadLine();
-                partthree();               
+                CheckRecoveryDrivers();               
              }
              else
              {
@@ -102,7 +102,7 @@ namespace First_time_config
 
 
         }
-        static void partthree()
+        static void CheckRecoveryDrivers()
         {
             bool deviceListed;
             string output;
