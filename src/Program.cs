@@ -25,24 +25,24 @@ namespace First_time_config
                 {
                     // Urgent.txt is overwritten each time, keeping only the most recent download
                     // error.
-                    TextWriter invalidz = new StreamWriter("Urgent.txt");
-                    invalidz.WriteLine(e.ToString());
-                    invalidz.Close();
+                    TextWriter urgent = new StreamWriter("Urgent.txt");
+                    urgent.WriteLine(e.ToString());
+                    urgent.Close();
                 }
             }
             Console.WriteLine("Thanks for using Dekstop Flasher.  Let's run through a first time configuration to make sure everything is properly configured.  Please connect your device and enable USB debuggining. Hit enter when you're ready.");
             Console.ReadLine();
             Console.WriteLine("Detecting Device...");
             Thread.Sleep(3 * 1000);
-            Process instance4 = new Process();
-            instance4.StartInfo.FileName = "cmd.exe.";
-            instance4.StartInfo.Arguments = " /C adb devices";
-            instance4.StartInfo.UseShellExecute = false;
-            instance4.StartInfo.CreateNoWindow = true;
-            instance4.StartInfo.RedirectStandardError = true;
-            instance4.StartInfo.RedirectStandardOutput = true;
-            instance4.Start();
-            string output = instance4.StandardOutput.ReadToEnd();
+            Process adbDevices = new Process();
+            adbDevices.StartInfo.FileName = "cmd.exe.";
+            adbDevices.StartInfo.Arguments = " /C adb devices";
+            adbDevices.StartInfo.UseShellExecute = false;
+            adbDevices.StartInfo.CreateNoWindow = true;
+            adbDevices.StartInfo.RedirectStandardError = true;
+            adbDevices.StartInfo.RedirectStandardOutput = true;
+            adbDevices.Start();
+            string output = adbDevices.StandardOutput.ReadToEnd();
             // adb lists each attached device as its serial and state split by a tab; its header and
             // daemon start-up messages hold no tab.
             bool deviceListed = output.Contains("\t");
@@ -60,8 +60,8 @@ namespace First_time_config
 
             // Standard output was already read to the end, so this wait returns once adb exits; it
             // runs only after the user has finished the whole chain started from PushTestFile.
-            instance4.WaitForExit();
-            instance4.Close();
+            adbDevices.WaitForExit();
+            adbDevices.Close();
         }
 
         /// <summary>
@@ -73,22 +73,22 @@ namespace First_time_config
             // The push goes through a one-line batch file rather than cmd.exe /C; push.bat is
             // overwritten on every run and is never deleted.
             var sd = string.Format("adb push delete_me.png /sdcard/");
-            var invalid4 = new StreamWriter("push.bat");
-            invalid4.WriteLine(sd);
-            invalid4.Close();
-             Process iinstance4 = new Process();
-             iinstance4.StartInfo.FileName = "push.bat";
-             iinstance4.StartInfo.UseShellExecute = false;
-             iinstance4.StartInfo.CreateNoWindow = true;
-             iinstance4.StartInfo.RedirectStandardError = true;
-             iinstance4.StartInfo.RedirectStandardOutput = true;
-             iinstance4.Start();
+            var pushBatch = new StreamWriter("push.bat");
+            pushBatch.WriteLine(sd);
+            pushBatch.Close();
+             Process push = new Process();
+             push.StartInfo.FileName = "push.bat";
+             push.StartInfo.UseShellExecute = false;
+             push.StartInfo.CreateNoWindow = true;
+             push.StartInfo.RedirectStandardError = true;
+             push.StartInfo.RedirectStandardOutput = true;
+             push.Start();
              // adb push reports its transfer summary on standard error, not standard output, so
              // success is judged by the word "bytes" appearing there.
-             string bo = iinstance4.StandardError.ReadToEnd();
-             iinstance4.WaitForExit();
-             iinstance4.Close();
-             if (bo.Contains("bytes"))
+             string pushReport = push.StandardError.ReadToEnd();
+             push.WaitForExit();
+             push.Close();
+             if (pushReport.Contains("bytes"))
              {
                 Console.WriteLine("Success! Alright last test.  I'm going to see if you have the adb drivers installed for recovery mode.  I'm going to reboot your device into recovery.  Hit enter when you're ready.");
                 Console.ReadLine();
@@ -107,50 +107,50 @@ namespace First_time_config
             bool deviceListed;
             string output;
 
-            Process instance1 = new Process();
-            instance1.StartInfo.FileName = "cmd.exe.";
-            instance1.StartInfo.Arguments = " /C adb reboot recovery";
-            instance1.StartInfo.UseShellExecute = false;
-            instance1.StartInfo.CreateNoWindow = true;
-            instance1.StartInfo.RedirectStandardError = true;
-            instance1.StartInfo.RedirectStandardOutput = true;
+            Process rebootToRecovery = new Process();
+            rebootToRecovery.StartInfo.FileName = "cmd.exe.";
+            rebootToRecovery.StartInfo.Arguments = " /C adb reboot recovery";
+            rebootToRecovery.StartInfo.UseShellExecute = false;
+            rebootToRecovery.StartInfo.CreateNoWindow = true;
+            rebootToRecovery.StartInfo.RedirectStandardError = true;
+            rebootToRecovery.StartInfo.RedirectStandardOutput = true;
             // The user's Enter press is what marks the device as being in recovery; the reboot
             // process is waited on and closed after it.
-            instance1.Start();
+            rebootToRecovery.Start();
             Console.WriteLine("Hit enter when your device is booted into recovery.");
             Console.ReadLine();
-            instance1.WaitForExit();
-            instance1.Close();
+            rebootToRecovery.WaitForExit();
+            rebootToRecovery.Close();
             // A two-second pause gives adb time to see the device again after the user confirms
             // recovery is up.
             Thread.Sleep(2 *1000);
-            Process instance4 = new Process();
-            instance4.StartInfo.FileName = "cmd.exe.";
-            instance4.StartInfo.Arguments = " /C adb devices";
-            instance4.StartInfo.UseShellExecute = false;
-            instance4.StartInfo.CreateNoWindow = true;
-            instance4.StartInfo.RedirectStandardError = true;
-            instance4.StartInfo.RedirectStandardOutput = true;
-            instance4.Start();
-            output = instance4.StandardOutput.ReadToEnd();
+            Process adbDevices = new Process();
+            adbDevices.StartInfo.FileName = "cmd.exe.";
+            adbDevices.StartInfo.Arguments = " /C adb devices";
+            adbDevices.StartInfo.UseShellExecute = false;
+            adbDevices.StartInfo.CreateNoWindow = true;
+            adbDevices.StartInfo.RedirectStandardError = true;
+            adbDevices.StartInfo.RedirectStandardOutput = true;
+            adbDevices.Start();
+            output = adbDevices.StandardOutput.ReadToEnd();
             // Uses the same device-line test as Main.
             deviceListed = output.Contains("\t");
-            instance4.WaitForExit();
-            instance4.Close();
+            adbDevices.WaitForExit();
+            adbDevices.Close();
             if (deviceListed == true)
             {
                 Console.WriteLine("Great! Everything is setup and working, you're ready to use Desktop Rom Flasher.  I will reboot your phone back into android when you're ready...");
                 Console.ReadLine();
-                Process instance2 = new Process();
-                instance2.StartInfo.FileName = "cmd.exe.";
-                instance2.StartInfo.Arguments = " /C adb reboot";
-                instance2.StartInfo.UseShellExecute = false;
-                instance2.StartInfo.CreateNoWindow = true;
-                instance2.StartInfo.RedirectStandardError = true;
-                instance2.StartInfo.RedirectStandardOutput = true;
-                instance2.Start();
-                instance2.WaitForExit();
-                instance2.Close();
+                Process rebootToAndroid = new Process();
+                rebootToAndroid.StartInfo.FileName = "cmd.exe.";
+                rebootToAndroid.StartInfo.Arguments = " /C adb reboot";
+                rebootToAndroid.StartInfo.UseShellExecute = false;
+                rebootToAndroid.StartInfo.CreateNoWindow = true;
+                rebootToAndroid.StartInfo.RedirectStandardError = true;
+                rebootToAndroid.StartInfo.RedirectStandardOutput = true;
+                rebootToAndroid.Start();
+                rebootToAndroid.WaitForExit();
+                rebootToAndroid.Close();
                 // Creates an empty invalid.txt just before the main tool starts; only the file's
                 // presence carries meaning, since nothing is written to it.
                 TextWriter invalid = new StreamWriter("invalid.txt");
