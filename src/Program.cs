@@ -72,9 +72,8 @@ namespace First_time_config
         {
             // The push goes through a one-line batch file rather than cmd.exe /C; push.bat is
             // overwritten on every run and is never deleted.
-            var sd = string.Format("adb push delete_me.png /sdcard/");
             var pushBatch = new StreamWriter("push.bat");
-            pushBatch.WriteLine(sd);
+            pushBatch.WriteLine("adb push delete_me.png /sdcard/");
             pushBatch.Close();
              Process push = new Process();
              push.StartInfo.FileName = "push.bat";
